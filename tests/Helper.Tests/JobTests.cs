@@ -149,6 +149,8 @@ namespace Helper.Tests
             Ui.Wait(() => View(mf).Contains("Алло?"), "нового сообщения");
             Ui.Visitor(_url, "leave", "42", "");
             Ui.Wait(() => Ui.Find<Label>(mf, "Клиент 42   (ушёл с сайта)") != null, "ухода посетителя");
+            Ui.Visitor(_url, "say", "43", "Здравствуйте");
+            Ui.Wait(() => List(mf).Items.Count == 2 && ((Dialog)List(mf).Items[1]).Unread, "непрочитанного второго диалога");
         }
 
         [Fact]
@@ -158,8 +160,13 @@ namespace Helper.Tests
             Ui.Visitor(_url, "say", "42", "Есть доставка?");
             Ui.Wait(() => View(mf).Contains("Есть доставка?"), "диалога");
             TextBox input = Ui.All<TextBox>(mf)[0];
+            Ui.Click(input);
+            Ui.Wait(() => input.Focused, "фокуса в поле ввода");
             input.Text = "Да, есть";
-            Ui.Find<Button>(mf, "Отправить").PerformClick();
+            input.SelectionStart = input.TextLength;
+            Ui.Xdotool("key ctrl+Return");
+            Ui.Wait(() => input.Text == "Да, есть\r\n", "новой строки по Ctrl+Enter");
+            Ui.Xdotool("key Return");
             Ui.Wait(() => View(mf).Contains("Да, есть"), "ответа в переписке");
             Assert.Equal("Да, есть", Ui.Visitor(_url, "say", "42", "").Arr("msgs")[1].Str("t"));
 
@@ -212,7 +219,8 @@ namespace Helper.Tests
             Ui.Item(Tool(mf).Items, "Перерыв").PerformClick();
             Assert.IsType<ToolStripDropDownButton>(Ui.Item(Tool(mf).Items, "Перерыв"));
             Assert.Equal("away", Settings.Load().Status);
-            Ui.Wait(() => NewVisitorSays() == "offline", "перерыва на сервере");
+            Ui.Wait(() => Status(mf).EndsWith("Статус: Перерыв"), "опроса со статусом «Перерыв»");
+            Assert.Equal("offline", NewVisitorSays());
         }
 
         [Fact]

@@ -21,6 +21,8 @@ namespace Helper.Tests
         static Ui()
         {
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", ConfigDir);
+            // Программа, стенд и xunit делят один пул потоков, а Mono добавляет потоки медленно.
+            ThreadPool.SetMinThreads(32, 32);
         }
 
         public static int FreePort()
@@ -71,11 +73,16 @@ namespace Helper.Tests
             Assert.True(done(), "не дождались: " + what);
         }
 
-        // Щелчок мышью по элементу, как у человека (у LinkLabel в Mono нет рабочего PerformClick).
+        // Мышь и клавиатура, как у человека (у LinkLabel в Mono нет рабочего PerformClick).
+        public static void Xdotool(string args)
+        {
+            Process.Start("xdotool", args).WaitForExit();
+        }
+
         public static void Click(Control c)
         {
             System.Drawing.Point p = c.PointToScreen(new System.Drawing.Point(3, c.Height / 2));
-            Process.Start("xdotool", "mousemove " + p.X + " " + p.Y + " click 1").WaitForExit();
+            Xdotool("mousemove " + p.X + " " + p.Y + " click 1");
         }
 
         // Ответ на модальное окно (MessageBox, параметры соединения): таймер находит его в OpenForms.
