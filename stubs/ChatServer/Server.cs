@@ -144,7 +144,7 @@ namespace ChatServer
                     if (m.Id > since && m.Chat.Op == op && !m.Chat.Closed) msgs.Add(Json(m));
                 j["dialogs"] = dialogs;
                 j["msgs"] = msgs;
-                j["last"] = _msgs.Count;
+                j["last"] = _msgs.Count;                 // id сообщений идут подряд с 1
                 return j;
             }
             if (a == "logout")
