@@ -37,7 +37,7 @@ namespace Helper
                 Settings st = Settings.Load();
                 // Only the first login dialog may try the saved credentials automatically; after
                 // an account change the dialog waits for the operator.
-                bool autoTried = true;
+                bool allowAuto = true;
                 string errMsg = null;
                 // Each pass is one sign-in plus one main window; the loop repeats only when the
                 // main window closes with ChangeAccount set, and ends when the login dialog is
@@ -45,13 +45,13 @@ namespace Helper
                 for (; ; )
                 {
                     Session sess;
-                    using (LoginForm lf = new LoginForm(st, autoTried, errMsg))
+                    using (LoginForm lf = new LoginForm(st, allowAuto, errMsg))
                     {
                         if (lf.ShowDialog() != DialogResult.OK || lf.Result == null)
                             break;
                         sess = lf.Result;
                     }
-                    autoTried = false;
+                    allowAuto = false;
                     errMsg = null;
                     using (MainForm mf = new MainForm(st, sess))
                     {
