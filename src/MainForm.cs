@@ -128,8 +128,7 @@ namespace Helper
                 _statusBtn.DropDownItems.Add(mi);
             }
             _statusBtn.DropDownItems.Add(new ToolStripSeparator());
-            _statusBtn.DropDownItems.Add(new ToolStripMenuItem("Онлайн — посетители видят чат; Перерыв — новые не назначаются;"
-                                                               + "") { Enabled = false });
+            _statusBtn.DropDownItems.Add(new ToolStripMenuItem("Онлайн — посетители видят чат; Перерыв — новые не назначаются;") { Enabled = false });
             _statusBtn.DropDownItems.Add(new ToolStripMenuItem("Офлайн — на сайте только форма обратной связи") { Enabled = false });
             _tool.Items.Add(_statusBtn);
 
@@ -189,7 +188,7 @@ namespace Helper
             {
                 Dialog d = _list.SelectedItem as Dialog;
                 // Programmatic selection of the dialog that is already open does not redraw it.
-                if (!object.ReferenceEquals(d, _current)) ShowDialogView(d);
+                if (!ReferenceEquals(d, _current)) ShowDialogView(d);
             };
             ContextMenuStrip cm = new ContextMenuStrip();
             ToolStripMenuItem miClose = new ToolStripMenuItem("Закрыть диалог");
